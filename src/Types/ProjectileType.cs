@@ -1,0 +1,7 @@
+namespace Elbevo.Core.ECS.Types;
+
+public enum ProjectileType : byte
+{
+    Granade,
+    Rocket
+}

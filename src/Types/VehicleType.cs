@@ -1,0 +1,6 @@
+namespace Elbevo.Core.ECS.Types;
+
+public enum VehicleType : byte
+{
+    Tank
+}
