@@ -13,6 +13,17 @@ public class BaseTests
 {
     private static byte[] Slots(World world) => world._bases[0]._slots;
 
+    /// <summary>
+    /// A DoubleFloor on slots 2 and 3 and a Single on slot 0, placed by a buddy of base 1.
+    /// </summary>
+    private static (byte id, byte structure, byte single) PlaceStructureAndSingle(World world)
+    {
+        byte id = Sim.SpawnBuddy(world, 0, 5.5f, 5.5f);
+        byte structure = Sim.PlaceInBase(world, id, 2);
+        Sim.PlaceInBase(world, id, 3);
+        return (id, structure, Sim.PlaceInBase(world, id, 0));
+    }
+
     [Fact]
     public void ABoxGoesOnTheFloorThenOnTopAndAFullCellRefusesIt()
     {
@@ -126,10 +137,7 @@ public class BaseTests
     public void ABlastPushesASingleOutOfItsBaseButNotAStructure()
     {
         World world = Sim.NewWorld();
-        byte id = Sim.SpawnBuddy(world, 0, 5.5f, 5.5f);
-        byte structure = Sim.PlaceInBase(world, id, 2);
-        Sim.PlaceInBase(world, id, 3);
-        byte single = Sim.PlaceInBase(world, id, 0);
+        var (id, structure, single) = PlaceStructureAndSingle(world);
 
         world._spawnEvents.Add(new ProjectileSpawnEvent(new Vector3(2.5f, 0, 0.5f), Vector3.Zero, ProjectileType.Rocket, 2));
         Sim.Tick(world, 2);
@@ -147,10 +155,7 @@ public class BaseTests
     public void ALiftedSingleLeavesItsSlotWhileAStructureCannotBeLifted()
     {
         World world = Sim.NewWorld();
-        byte id = Sim.SpawnBuddy(world, 0, 5.5f, 5.5f);
-        byte structure = Sim.PlaceInBase(world, id, 2);
-        Sim.PlaceInBase(world, id, 3);
-        byte single = Sim.PlaceInBase(world, id, 0);
+        var (id, structure, single) = PlaceStructureAndSingle(world);
 
         Sim.PickUp(world, id, structure);
         Assert.Equal(0, Sim.Buddy(world, id)._carryingBoxId);

@@ -170,7 +170,7 @@ public class WorldTests
         Assert.NotEqual(new SByteVector2(5, 6), cell);
         Assert.False(world.HasBoxAt(cell._x, cell._y, out _));
         Assert.InRange(Math.Abs(cell._x - 5) + Math.Abs(cell._y - 6), 1, 4);
-        Assert.Equal(landing.X % 1, 0.5f, 4);
+        Assert.Equal(0.5f, landing.X % 1, 4);
     }
 
     [Fact]
