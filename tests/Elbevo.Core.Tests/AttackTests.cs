@@ -61,10 +61,12 @@ public class AttackTests
         Assert.Empty(world._rendererShootEvents);
 
         Sim.Buddy(world, target)._position.Z = 14.5f;
+        // Turned a quarter, the tank shows its 3-long side: its end is 1.5 from its centre.
         byte vehicleId = Sim.SpawnVehicle(world, 5.5f, 10.5f);
+        Sim.Vehicle(world, vehicleId)._rotationBottom = 90;
         Sim.Tick(world, 20);
         Attack(world, shooter);
-        Assert.Equal(2f, world._rendererShootEvents[0]._length, 3);
+        Assert.Equal(1.5f, world._rendererShootEvents[0]._length, 3);
         Assert.Equal(297, Sim.Vehicle(world, vehicleId)._health);
 
         Sim.Vehicle(world, vehicleId)._position.Z = 20;

@@ -70,6 +70,18 @@ public class BaseTests
         Assert.Equal(cells.Length, Slots(world).Count(slot => slot != 0));
     }
 
+    [Fact]
+    public void AStructureAlreadyStandingLeavesRoomForANewOneBesideIt()
+    {
+        World world = Sim.NewWorld();
+        byte id = Sim.SpawnBuddy(world, 0, 5.5f, 5.5f);
+        byte standing = new[] { 0, 0 }.Select(cell => Sim.PlaceInBase(world, id, cell)).ToArray()[0];
+        byte floor = new[] { 1, 3 }.Select(cell => Sim.PlaceInBase(world, id, cell)).ToArray()[0];
+
+        Assert.Equal([standing, floor, 0, floor, standing, 0, 0, 0], Slots(world));
+        Assert.Equal((BoxBuildType.DoubleStanding, BoxBuildType.DoubleFloor), (Sim.Box(world, standing)._boxBuildType, Sim.Box(world, floor)._boxBuildType));
+    }
+
     [Theory]
     [InlineData(new int[0], "item")]
     [InlineData(new[] { 0 }, "Pistol")]

@@ -270,9 +270,14 @@ public class WorldTests
         Sim.Tick(world);
 
         world._despawnEvents.Add(new BuddyDespawnEvent(first));
-        world._despawnEvents.Add(new BuddyDespawnEvent(carrier));
         world._despawnEvents.Add(new BoxDespawnEvent(otherBoxId));
         world._despawnEvents.Add(new VehicleDespawnEvent(vehicleId));
+        Sim.Tick(world);
+
+        // The active buddy stays active as the one before it leaves.
+        Assert.Equal(active, world._bases[0]._buddyIds[world._bases[0]._activeBuddyIndex]);
+
+        world._despawnEvents.Add(new BuddyDespawnEvent(carrier));
         Sim.Tick(world);
 
         BaseState baseState = world._bases[0];
