@@ -35,7 +35,7 @@ public static class BaseMath
     /// <summary>
     /// Puts the box into the cell's lowest empty slot, still, at the cell centre on the ground (one
     /// higher on the upper level), as part of the base. False when both of the cell's slots are
-    /// taken. neededBuddies is the level's count of boxes stacked up to it.
+    /// taken. neededBuddies is how many boxes stand in the cell once it is placed.
     /// </summary>
     public static bool EvaluatePlacement(World world, ref BoxState box, BaseState baseState, SByteVector2 cell, out int neededBuddies)
     {
