@@ -123,9 +123,7 @@ public class AttackTests
         byte driver = Sim.SpawnBuddy(world, 0, 5.5f, 5.5f);
         byte target = Sim.SpawnBuddy(world, 1, 9.5f, 9.5f);
         byte vehicleId = Sim.SpawnVehicle(world, 5.5f, 9.5f);
-        Sim.Buddy(world, driver)._vehicleInRangeId = vehicleId;
-        world._actionEvents.Add(new ActionEvent { _buddyId = driver });
-        Sim.Tick(world);
+        Sim.Act(world, driver, vehicleId);
         Sim.Vehicle(world, vehicleId)._rotationBottom = 60;
         Sim.Vehicle(world, vehicleId)._rotationTop = new Vector2(30, 0);
 

@@ -80,9 +80,7 @@ public class MoveTests
         World world = Sim.NewWorld();
         byte id = Sim.SpawnBuddy(world, 0, 5.5f, 5.5f);
         byte vehicleId = Sim.SpawnVehicle(world, 6.5f, 5.5f);
-        Sim.Buddy(world, id)._vehicleInRangeId = vehicleId;
-        world._actionEvents.Add(new ActionEvent { _buddyId = id });
-        Sim.Tick(world);
+        Sim.Act(world, id, vehicleId);
 
         world._moveEvents.Add(new MoveEvent { BuddyId = id, Move = new Vector2(-0.5f, 1), VehicleTop = new Vector2(0.25f, -1), Jump = true });
         Sim.Tick(world);

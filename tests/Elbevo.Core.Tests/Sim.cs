@@ -72,6 +72,16 @@ internal static class Sim
     }
 
     /// <summary>
+    /// An action with the vehicle in the buddy's reach: in when on foot and it is free, out when in.
+    /// </summary>
+    public static void Act(World world, byte buddyId, byte vehicleId)
+    {
+        Buddy(world, buddyId)._vehicleInRangeId = vehicleId;
+        world._actionEvents.Add(new ActionEvent { _buddyId = buddyId });
+        Tick(world);
+    }
+
+    /// <summary>
     /// The buddy lifts the box, which the engine reports in its reach.
     /// </summary>
     public static void PickUp(World world, byte buddyId, byte boxId)

@@ -49,8 +49,7 @@ public class WorldTests
 
         // In a vehicle nothing is taken.
         byte vehicleId = Sim.SpawnVehicle(world, 6.5f, 5.5f);
-        Sim.Buddy(world, id)._vehicleInRangeId = vehicleId;
-        world._actionEvents.Add(new ActionEvent { _buddyId = id });
+        Sim.Act(world, id, vehicleId);
         Collect(ItemType.Pistol);
         Assert.Equal((1, WeaponType.Bazooka), (world._itemCount, Sim.Buddy(world, id)._weaponType));
     }
@@ -201,23 +200,16 @@ public class WorldTests
         byte second = Sim.SpawnBuddy(world, 1, 7.5f, 5.5f);
         byte vehicleId = Sim.SpawnVehicle(world, 6.5f, 5.5f);
 
-        void Act(byte buddyId)
-        {
-            Sim.Buddy(world, buddyId)._vehicleInRangeId = vehicleId;
-            world._actionEvents.Add(new ActionEvent { _buddyId = buddyId });
-            Sim.Tick(world);
-        }
-
-        Act(first);
+        Sim.Act(world, first, vehicleId);
         Assert.Equal((vehicleId, first), (Sim.Buddy(world, first)._vehicleId, Sim.Vehicle(world, vehicleId)._buddyId));
 
-        Act(second);
+        Sim.Act(world, second, vehicleId);
         Assert.Equal(0, Sim.Buddy(world, second)._vehicleId);
 
-        Act(first);
+        Sim.Act(world, first, vehicleId);
         Assert.Equal((0, 0), (Sim.Buddy(world, first)._vehicleId, Sim.Vehicle(world, vehicleId)._buddyId));
 
-        Act(second);
+        Sim.Act(world, second, vehicleId);
         Assert.Equal((vehicleId, second), (Sim.Buddy(world, second)._vehicleId, Sim.Vehicle(world, vehicleId)._buddyId));
     }
 
