@@ -33,7 +33,8 @@ public struct BaseState
     /// <summary>
     /// Of the slots a box can go into now (an empty floor slot, or an empty upper slot over a filled
     /// one), picks the one whose cell centre is nearest from. Returns where a buddy stands to drop
-    /// into it: one unit from that centre, outside the base on the side toward from. Null when the
+    /// into it: half a unit from that centre, on the base's side toward from, so a bot that stops up
+    /// to 0.6 short of it and drops one unit ahead still lands the box in the cell. Null when the
     /// base is full.
     /// </summary>
     public Vector2? GetClosestPlacementStandingSpot(Vector2 from, out Vector2 spot, out int slot)
@@ -61,6 +62,6 @@ public struct BaseState
         var outwardX = new Vector2(slot % 2 == 0 ? -1 : 1, 0);
         var outwardZ = new Vector2(0, slot / 2 % 2 == 0 ? -1 : 1);
         var toFrom = from - spot;
-        return spot + (Vector2.Dot(toFrom, outwardX) >= Vector2.Dot(toFrom, outwardZ) ? outwardX : outwardZ);
+        return spot + 0.5f * (Vector2.Dot(toFrom, outwardX) >= Vector2.Dot(toFrom, outwardZ) ? outwardX : outwardZ);
     }
 }

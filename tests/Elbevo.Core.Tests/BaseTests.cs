@@ -179,14 +179,14 @@ public class BaseTests
     }
 
     [Fact]
-    public void TheStandingSpotIsOutsideTheBaseTowardTheBuddyAndNoneWhenFull()
+    public void TheStandingSpotIsOnTheBaseSideTowardTheBuddyAndNoneWhenFull()
     {
         BaseState baseState = Sim.NewWorld()._bases[0];
 
-        Assert.Equal(new Vector2(1.5f, 2.5f), baseState.GetClosestPlacementStandingSpot(new Vector2(0, 2.6f), out Vector2 spot, out int slot));
+        Assert.Equal(new Vector2(2f, 2.5f), baseState.GetClosestPlacementStandingSpot(new Vector2(0, 2.6f), out Vector2 spot, out int slot));
         Assert.Equal((new Vector2(2.5f, 2.5f), 0), (spot, slot));
-        Assert.Equal(new Vector2(2.5f, 1.5f), baseState.GetClosestPlacementStandingSpot(new Vector2(2.6f, 0), out _, out _));
-        Assert.Equal(new Vector2(3.5f, 4.5f), baseState.GetClosestPlacementStandingSpot(new Vector2(3.6f, 6), out _, out slot));
+        Assert.Equal(new Vector2(2.5f, 2f), baseState.GetClosestPlacementStandingSpot(new Vector2(2.6f, 0), out _, out _));
+        Assert.Equal(new Vector2(3.5f, 4f), baseState.GetClosestPlacementStandingSpot(new Vector2(3.6f, 6), out _, out slot));
         Assert.Equal(3, slot);
 
         // Over a filled floor slot the upper one is next.

@@ -87,10 +87,10 @@ public class BotTests
         TickUntil(world, () => Sim.Buddy(world, bot)._carryingBoxId == boxId);
         Sim.Buddy(world, bot)._boxInRangeId = 0;
 
-        // Slot 3 is nearest; the bot stands east of it.
+        // Slot 3 is nearest; the bot, coming from the east, stops 0.55 short of its standing spot.
         TickUntil(world, () => Ai(world, bot)._hasPath);
-        Assert.Equal(new Vector2(4.5f, 3.5f), Ai(world, bot)._path[^1]);
-        Sim.Buddy(world, bot)._position = new Vector3(4.5f, 0, 3.5f);
+        Vector2 standing = Ai(world, bot)._path[^1];
+        Sim.Buddy(world, bot)._position = new Vector3(standing.X + 0.55f, 0, standing.Y);
         TickUntil(world, () => world._bases[0]._slots[3] == boxId);
 
         Assert.Equal((BoxBuildType.Single, BuildStep.None), (Sim.Box(world, boxId)._boxBuildType, Ai(world, bot)._buildStep));
