@@ -136,6 +136,8 @@ namespace Elbevo.Core.ECS.Systems
                                     float hitRadius = 0.5f;
                                     float maxRange = 10f;
                                     bool hasHit = false;
+                                    int hitBuddyIndex = -1;
+                                    int hitVehicleIndex = -1;
 
                                     for (int j = 0; j < world._buddyCount; j++)
                                     {
@@ -150,22 +152,12 @@ namespace Elbevo.Core.ECS.Systems
                                         if (Physics.RayCapsule(rayOrigin, rayDirection, capsulePoint0, capsulePoint1,
                                                 hitRadius, maxRange, out float closestHit))
                                         {
-                                            // Shortening maxRange keeps later vehicle and terrain
-                                            // checks from reporting anything behind this hit.
+                                            // Shortening maxRange keeps later buddy, vehicle and
+                                            // terrain checks from reporting anything behind this
+                                            // hit, so the nearest target is the one remembered.
                                             maxRange = closestHit;
                                             hasHit = true;
-
-                                            if (hitBuddy._health <= 3)
-                                            {
-                                                world._despawnEvents.Add(new BuddyDespawnEvent(hitBuddy._id));
-                                                // The shot stops at the first buddy it hits in array
-                                                // order, not necessarily the closest one.
-                                                break;
-                                            }
-
-                                            hitBuddy._health -= 3;
-                                            world._buddies[j] = hitBuddy;
-                                            break;
+                                            hitBuddyIndex = j;
                                         }
                                     }
 
@@ -180,21 +172,11 @@ namespace Elbevo.Core.ECS.Systems
                                         if (Physics.RayVehicle(rayOrigin, rayDirection, hitVehicle._position,
                                                 hitVehicle._rotationBottom, maxRange, out float closestHit))
                                         {
+                                            // A vehicle nearer than the buddy hit shields it.
                                             maxRange = closestHit;
                                             hasHit = true;
-
-                                            // Health is subtracted before the check, so vehicle
-                                            // health must be a signed type for the <= 0 test to
-                                            // catch overkill.
-                                            hitVehicle._health -= 3;
-                                            if (hitVehicle._health <= 0)
-                                            {
-                                                world._despawnEvents.Add(new VehicleDespawnEvent(hitVehicle._id));
-                                                break;
-                                            }
-
-                                            world._vehicles[j] = hitVehicle;
-                                            break;
+                                            hitBuddyIndex = -1;
+                                            hitVehicleIndex = j;
                                         }
                                     }
 
@@ -219,7 +201,42 @@ namespace Elbevo.Core.ECS.Systems
 
                                         hasHit = true;
                                         maxRange = j;
+                                        hitBuddyIndex = -1;
+                                        hitVehicleIndex = -1;
                                         break;
+                                    }
+
+                                    // Only the nearest target, if no terrain stands before it,
+                                    // takes the damage.
+                                    if (hitBuddyIndex != -1)
+                                    {
+                                        BuddyState hitBuddy = world._buddies[hitBuddyIndex];
+                                        if (hitBuddy._health <= 3)
+                                        {
+                                            world._despawnEvents.Add(new BuddyDespawnEvent(hitBuddy._id));
+                                        }
+                                        else
+                                        {
+                                            hitBuddy._health -= 3;
+                                            world._buddies[hitBuddyIndex] = hitBuddy;
+                                        }
+                                    }
+
+                                    if (hitVehicleIndex != -1)
+                                    {
+                                        VehicleState hitVehicle = world._vehicles[hitVehicleIndex];
+                                        // Health is subtracted before the check, so vehicle
+                                        // health must be a signed type for the <= 0 test to
+                                        // catch overkill.
+                                        hitVehicle._health -= 3;
+                                        if (hitVehicle._health <= 0)
+                                        {
+                                            world._despawnEvents.Add(new VehicleDespawnEvent(hitVehicle._id));
+                                        }
+                                        else
+                                        {
+                                            world._vehicles[hitVehicleIndex] = hitVehicle;
+                                        }
                                     }
 
                                     // The tracer is drawn to whatever distance ended the ray; a
@@ -306,6 +323,8 @@ namespace Elbevo.Core.ECS.Systems
                                     float hitRadius = 0.5f;
                                     float maxRange = 10f;
                                     bool hasHit = false;
+                                    int hitBuddyIndex = -1;
+                                    int hitVehicleIndex = -1;
 
                                     for (int j = 0; j < world._buddyCount; j++)
                                     {
@@ -322,16 +341,7 @@ namespace Elbevo.Core.ECS.Systems
                                         {
                                             maxRange = closestHit;
                                             hasHit = true;
-
-                                            if (hitBuddy._health <= 3)
-                                            {
-                                                world._despawnEvents.Add(new BuddyDespawnEvent(hitBuddy._id));
-                                                break;
-                                            }
-
-                                            hitBuddy._health -= 3;
-                                            world._buddies[j] = hitBuddy;
-                                            break;
+                                            hitBuddyIndex = j;
                                         }
                                     }
 
@@ -346,16 +356,8 @@ namespace Elbevo.Core.ECS.Systems
                                         {
                                             maxRange = closestHit;
                                             hasHit = true;
-
-                                            hitVehicle._health -= 3;
-                                            if (hitVehicle._health <= 0)
-                                            {
-                                                world._despawnEvents.Add(new VehicleDespawnEvent(hitVehicle._id));
-                                                break;
-                                            }
-
-                                            world._vehicles[j] = hitVehicle;
-                                            break;
+                                            hitBuddyIndex = -1;
+                                            hitVehicleIndex = j;
                                         }
                                     }
 
@@ -372,7 +374,37 @@ namespace Elbevo.Core.ECS.Systems
 
                                         hasHit = true;
                                         maxRange = j;
+                                        hitBuddyIndex = -1;
+                                        hitVehicleIndex = -1;
                                         break;
+                                    }
+
+                                    if (hitBuddyIndex != -1)
+                                    {
+                                        BuddyState hitBuddy = world._buddies[hitBuddyIndex];
+                                        if (hitBuddy._health <= 3)
+                                        {
+                                            world._despawnEvents.Add(new BuddyDespawnEvent(hitBuddy._id));
+                                        }
+                                        else
+                                        {
+                                            hitBuddy._health -= 3;
+                                            world._buddies[hitBuddyIndex] = hitBuddy;
+                                        }
+                                    }
+
+                                    if (hitVehicleIndex != -1)
+                                    {
+                                        VehicleState hitVehicle = world._vehicles[hitVehicleIndex];
+                                        hitVehicle._health -= 3;
+                                        if (hitVehicle._health <= 0)
+                                        {
+                                            world._despawnEvents.Add(new VehicleDespawnEvent(hitVehicle._id));
+                                        }
+                                        else
+                                        {
+                                            world._vehicles[hitVehicleIndex] = hitVehicle;
+                                        }
                                     }
 
                                     world._rendererShootEvents.Add(new RendererShootEvent

@@ -32,9 +32,10 @@ namespace Elbevo.Core.ECS.Systems
                     var p = boxState._position;
                     world._despawnEvents.Add(new BoxDespawnEvent(boxState._id));
                     // ref lets the order reset below write straight into the world array; base ids
-                    // are 1-based.
-                    ref BaseState baseState = ref world._bases[buddyState._baseId - 1];
-                    // Breaking any built box clears the base's pending build order.
+                    // are 1-based. The base is the one that owns the box; a box in no base falls
+                    // back to the breaker's.
+                    ref BaseState baseState = ref world._bases[(boxState._baseId != 0 ? boxState._baseId : buddyState._baseId) - 1];
+                    // Breaking any built box clears its base's pending build order.
                     if (boxState._boxBuildType != BoxBuildType.Free)
                     {
                         baseState._boxOrderType = BoxBuildType.Free;
@@ -71,7 +72,7 @@ namespace Elbevo.Core.ECS.Systems
                             world._spawnEvents.Add(new ItemSpawnEvent(p, ItemType.Bazooka));
                             break;
                         case BoxBuildType.QuadStanding:
-                            // Unlike the DoubleStanding case, this looks up the base that owns the
+                            // Like the DoubleStanding case, this looks up the base that owns the
                             // box, not the breaker's base.
                             ref BaseState standingBase = ref world._bases[boxState._baseId - 1];
                             if (standingBase._buddyCount >= standingBase._buddyIds.Length)

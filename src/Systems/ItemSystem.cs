@@ -27,8 +27,8 @@ namespace Elbevo.Core.ECS.Systems
                     if ((buddyState._position - itemState._position).LengthSquared() <= 1f && buddyState._vehicleId == 0)
                     {
                         ItemType itemType = itemState._itemType;
-                        // The despawn is only queued, so two buddies in range in the same tick
-                        // both get the item's effect.
+                        // The despawn is only queued, so the loop stops below: one buddy, the
+                        // first in range, gets the item's effect.
                         world._despawnEvents.Add(new ItemDespawnEvent(itemState._id));
                         switch (itemType)
                         {
@@ -57,6 +57,8 @@ namespace Elbevo.Core.ECS.Systems
                             default:
                                 throw new ArgumentOutOfRangeException();
                         }
+
+                        break;
                     }
                 }
             }

@@ -41,7 +41,7 @@ namespace Elbevo.Core.ECS.Systems
                     float baseAccel = buddyState._isGrounded ? 80f : 35f;
 
                     if (buddyState._isGrounded &&
-                        MathF.Sign(currentVel.X) != MathF.Sign(targetVel.X))
+                        Vector3.Dot(currentVel, targetVel) < 0)
                     {
                         baseAccel *= 1.5f; 
                     }

@@ -46,6 +46,8 @@ public class AttackTests
         heights[8, 10] = 2;
         World world = Sim.NewWorld(heights);
         byte shooter = Sim.SpawnBuddy(world, 0, 2.5f, 10.5f);
+        // The farther buddy comes first in the array; the nearer one still takes the shot.
+        byte behind = Sim.SpawnBuddy(world, 1, 7.5f, 10.5f);
         byte target = Sim.SpawnBuddy(world, 1, 6.5f, 10.5f);
         Sim.Face(world, shooter, new Vector2(1, 0));
         Sim.Buddy(world, shooter)._weaponType = WeaponType.Pistol;
@@ -53,27 +55,31 @@ public class AttackTests
 
         Attack(world, shooter);
         RendererShootEvent shot = Assert.Single(world._rendererShootEvents);
-        Assert.Equal((97, 3), (Sim.Buddy(world, target)._health, Sim.Buddy(world, shooter)._ammo));
+        Assert.Equal((97, 100, 3), (Sim.Buddy(world, target)._health, Sim.Buddy(world, behind)._health, Sim.Buddy(world, shooter)._ammo));
         Assert.Equal((new Vector3(2.5f, 1, 10.5f), 3.5f, true, (byte?)1), (shot._origin, shot._length, shot._isHit, shot._ownerId));
 
         // Within the cooldown nothing is fired.
         Attack(world, shooter);
         Assert.Empty(world._rendererShootEvents);
 
-        Sim.Buddy(world, target)._position.Z = 14.5f;
-        // Turned a quarter, the tank shows its 3-long side: its end is 1.5 from its centre.
+        // Turned a quarter, the tank shows its 3-long side: its end is 1.5 from its centre. It
+        // shields the buddies behind it.
         byte vehicleId = Sim.SpawnVehicle(world, 5.5f, 10.5f);
         Sim.Vehicle(world, vehicleId)._rotationBottom = 90;
         Sim.Tick(world, 20);
         Attack(world, shooter);
         Assert.Equal(1.5f, world._rendererShootEvents[0]._length, 3);
-        Assert.Equal(297, Sim.Vehicle(world, vehicleId)._health);
+        Assert.Equal((297, 97), (Sim.Vehicle(world, vehicleId)._health, Sim.Buddy(world, target)._health));
 
+        // The hill shields a buddy behind it.
         Sim.Vehicle(world, vehicleId)._position.Z = 20;
+        Sim.Buddy(world, behind)._position.Z = 14.5f;
+        Sim.Buddy(world, target)._position.X = 9.5f;
         Sim.Tick(world, 21);
         Attack(world, shooter);
         Assert.InRange(world._rendererShootEvents[0]._length, 5.4f, 5.6f);
         Assert.True(world._rendererShootEvents[0]._isHit);
+        Assert.Equal(97, Sim.Buddy(world, target)._health);
 
         Sim.Face(world, shooter, new Vector2(-1, 0));
         Sim.Tick(world, 21);
@@ -137,5 +143,11 @@ public class AttackTests
         Sim.Tick(world, 5);
         Attack(world, driver);
         Assert.Equal(94, Sim.Buddy(world, target)._health);
+
+        // A buddy later in the array but nearer takes the shot instead.
+        byte nearer = Sim.SpawnBuddy(world, 1, 7.5f, 9.5f);
+        Sim.Tick(world, 6);
+        Attack(world, driver);
+        Assert.Equal((94, 97), (Sim.Buddy(world, target)._health, Sim.Buddy(world, nearer)._health));
     }
 }

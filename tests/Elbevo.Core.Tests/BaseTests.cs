@@ -93,10 +93,12 @@ public class BaseTests
     public void BreakingABoxGivesTheRewardOfItsKind(int[] cells, string reward)
     {
         World world = Sim.NewWorld();
-        byte id = Sim.SpawnBuddy(world, 0, 5.5f, 5.5f);
+        // A buddy of base 2 builds in base 1 and breaks it: the reward and the order are base 1's.
+        byte id = Sim.SpawnBuddy(world, 1, 5.5f, 5.5f);
         byte boxId = cells.Length == 0 ? Sim.SpawnBox(world, 8.5f, 8.5f) : cells.Select(cell => Sim.PlaceInBase(world, id, cell)).ToArray()[0];
         Vector3 position = Sim.Box(world, boxId)._position;
         world._bases[0]._boxOrderType = BoxBuildType.QuadFloor;
+        world._bases[1]._boxOrderType = BoxBuildType.QuadFloor;
 
         Sim.Buddy(world, id)._boxInRangeId = boxId;
         world._boxDestroyEvents.Add(new BoxDestroyEvent { _buddyId = id });
@@ -105,6 +107,7 @@ public class BaseTests
         Assert.Equal(-1, world.GetBoxById(boxId, out _));
         Assert.All(Slots(world), slot => Assert.Equal(0, slot));
         Assert.Equal(cells.Length == 0 ? BoxBuildType.QuadFloor : BoxBuildType.Free, world._bases[0]._boxOrderType);
+        Assert.Equal(BoxBuildType.QuadFloor, world._bases[1]._boxOrderType);
         switch (reward)
         {
             case "buddy":

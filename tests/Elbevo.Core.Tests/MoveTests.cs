@@ -18,17 +18,17 @@ public class MoveTests
         Sim.Tick(world);
         BuddyState buddy = Sim.Buddy(world, id);
 
-        // Starting from rest counts as a turn: 120 * 0.05 s.
-        Assert.Equal(6f, buddy._linearVelocity.X, 4);
+        // Starting from rest is no reversal: 80 * 0.05 s.
+        Assert.Equal(4f, buddy._linearVelocity.X, 4);
         Assert.Equal(12f, buddy._linearVelocity.Y);
         Assert.Equal(MathF.PI / 2, buddy._yaw, 4);
 
-        // Holding jump gives no second jump; no look keeps the facing; speed is capped at 10.
+        // Holding jump gives no second jump; no look keeps the facing.
         world._moveEvents.Add(new MoveEvent { BuddyId = id, Move = new Vector2(1, 0), Jump = true });
         Sim.Tick(world);
         buddy = Sim.Buddy(world, id);
 
-        Assert.Equal(new Vector3(10, 12, 0), buddy._linearVelocity);
+        Assert.Equal(new Vector3(8, 12, 0), buddy._linearVelocity);
         Assert.Equal(MathF.PI / 2, buddy._yaw, 4);
 
         // Releasing jump while rising cuts the climb; carrying halves the cap.

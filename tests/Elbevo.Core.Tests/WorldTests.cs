@@ -47,6 +47,13 @@ public class WorldTests
 
         Assert.Equal(0, world._itemCount);
 
+        // Of two buddies in reach, one takes the item.
+        byte other = Sim.SpawnBuddy(world, 1, 5.5f, 6f);
+        Sim.Buddy(world, id)._ammo = 0;
+        Collect(ItemType.Ammo);
+        Assert.Equal(20, Sim.Buddy(world, id)._ammo + Sim.Buddy(world, other)._ammo);
+        Sim.Buddy(world, other)._position.X = 9;
+
         // In a vehicle nothing is taken.
         byte vehicleId = Sim.SpawnVehicle(world, 6.5f, 5.5f);
         Sim.Act(world, id, vehicleId);
