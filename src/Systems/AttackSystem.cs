@@ -208,36 +208,7 @@ namespace Elbevo.Core.ECS.Systems
 
                                     // Only the nearest target, if no terrain stands before it,
                                     // takes the damage.
-                                    if (hitBuddyIndex != -1)
-                                    {
-                                        BuddyState hitBuddy = world._buddies[hitBuddyIndex];
-                                        if (hitBuddy._health <= 3)
-                                        {
-                                            world._despawnEvents.Add(new BuddyDespawnEvent(hitBuddy._id));
-                                        }
-                                        else
-                                        {
-                                            hitBuddy._health -= 3;
-                                            world._buddies[hitBuddyIndex] = hitBuddy;
-                                        }
-                                    }
-
-                                    if (hitVehicleIndex != -1)
-                                    {
-                                        VehicleState hitVehicle = world._vehicles[hitVehicleIndex];
-                                        // Health is subtracted before the check, so vehicle
-                                        // health must be a signed type for the <= 0 test to
-                                        // catch overkill.
-                                        hitVehicle._health -= 3;
-                                        if (hitVehicle._health <= 0)
-                                        {
-                                            world._despawnEvents.Add(new VehicleDespawnEvent(hitVehicle._id));
-                                        }
-                                        else
-                                        {
-                                            world._vehicles[hitVehicleIndex] = hitVehicle;
-                                        }
-                                    }
+                                    DamageShotTarget(world, hitBuddyIndex, hitVehicleIndex);
 
                                     // The tracer is drawn to whatever distance ended the ray; a
                                     // miss is drawn at the full 10 units.
@@ -379,33 +350,7 @@ namespace Elbevo.Core.ECS.Systems
                                         break;
                                     }
 
-                                    if (hitBuddyIndex != -1)
-                                    {
-                                        BuddyState hitBuddy = world._buddies[hitBuddyIndex];
-                                        if (hitBuddy._health <= 3)
-                                        {
-                                            world._despawnEvents.Add(new BuddyDespawnEvent(hitBuddy._id));
-                                        }
-                                        else
-                                        {
-                                            hitBuddy._health -= 3;
-                                            world._buddies[hitBuddyIndex] = hitBuddy;
-                                        }
-                                    }
-
-                                    if (hitVehicleIndex != -1)
-                                    {
-                                        VehicleState hitVehicle = world._vehicles[hitVehicleIndex];
-                                        hitVehicle._health -= 3;
-                                        if (hitVehicle._health <= 0)
-                                        {
-                                            world._despawnEvents.Add(new VehicleDespawnEvent(hitVehicle._id));
-                                        }
-                                        else
-                                        {
-                                            world._vehicles[hitVehicleIndex] = hitVehicle;
-                                        }
-                                    }
+                                    DamageShotTarget(world, hitBuddyIndex, hitVehicleIndex);
 
                                     world._rendererShootEvents.Add(new RendererShootEvent
                                     {
@@ -425,6 +370,43 @@ namespace Elbevo.Core.ECS.Systems
 
                     // Saves the cooldown, ammo and state changes made on the local copy above.
                     world._buddies[index] = buddyState;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Deals a pistol or tank shot's 3 damage to the buddy or vehicle it ended at, by array
+        /// index (-1 for none).
+        /// </summary>
+        private static void DamageShotTarget(World world, int hitBuddyIndex, int hitVehicleIndex)
+        {
+            if (hitBuddyIndex != -1)
+            {
+                BuddyState hitBuddy = world._buddies[hitBuddyIndex];
+                if (hitBuddy._health <= 3)
+                {
+                    world._despawnEvents.Add(new BuddyDespawnEvent(hitBuddy._id));
+                }
+                else
+                {
+                    hitBuddy._health -= 3;
+                    world._buddies[hitBuddyIndex] = hitBuddy;
+                }
+            }
+
+            if (hitVehicleIndex != -1)
+            {
+                VehicleState hitVehicle = world._vehicles[hitVehicleIndex];
+                // Health is subtracted before the check, so vehicle health must be a signed type
+                // for the <= 0 test to catch overkill.
+                hitVehicle._health -= 3;
+                if (hitVehicle._health <= 0)
+                {
+                    world._despawnEvents.Add(new VehicleDespawnEvent(hitVehicle._id));
+                }
+                else
+                {
+                    world._vehicles[hitVehicleIndex] = hitVehicle;
                 }
             }
         }
