@@ -23,12 +23,15 @@ public class MoveTests
         Assert.Equal(12f, buddy._linearVelocity.Y);
         Assert.Equal(MathF.PI / 2, buddy._yaw, 4);
 
-        // Holding jump gives no second jump; no look keeps the facing.
-        world._moveEvents.Add(new MoveEvent { BuddyId = id, Move = new Vector2(1, 0), Jump = true });
-        Sim.Tick(world);
-        buddy = Sim.Buddy(world, id);
+        // Holding jump gives no second jump; no look keeps the facing; speed is capped at 10.
+        for (int i = 0; i < 2; i++)
+        {
+            world._moveEvents.Add(new MoveEvent { BuddyId = id, Move = new Vector2(1, 0), Jump = true });
+            Sim.Tick(world);
+        }
 
-        Assert.Equal(new Vector3(8, 12, 0), buddy._linearVelocity);
+        buddy = Sim.Buddy(world, id);
+        Assert.Equal(new Vector3(10, 12, 0), buddy._linearVelocity);
         Assert.Equal(MathF.PI / 2, buddy._yaw, 4);
 
         // Releasing jump while rising cuts the climb; carrying halves the cap.
